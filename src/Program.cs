@@ -18,6 +18,7 @@ namespace syncamlcs {
             if (System.Environment.MachineName == "DEVPC") {
                 workdir = @"C:\Users\dev\SkyDrive\Documents\dev\sync.example\api\sqlcommands";
             }
+            if (args.Length > 0) workdir = args[0];
 
 
             DirectoryInfo commandsDir = new DirectoryInfo(workdir);
@@ -56,17 +57,16 @@ namespace syncamlcs {
                 }
 
                 if (errors.Count == 0) {
-                    // MoveTo throws if a file of the same name already exists in the target
-                    // folder, which stops the run.
-                    soourceFile.MoveTo(workdir + @"\sqlexecuted\" + soourceFile.Name);
+                    // MoveTo replaces a file of the same name already in the target folder.
+                    soourceFile.MoveTo(Path.Combine(workdir, "sqlexecuted", soourceFile.Name), overwrite: true);
                 } else {
-                    soourceFile.MoveTo(workdir + @"\sqlerrors\" + soourceFile.Name);
+                    soourceFile.MoveTo(Path.Combine(workdir, "sqlerrors", soourceFile.Name), overwrite: true);
 
                     //E-mails administrateur
                     try {
 
                         SmtpClient smtp = new SmtpClient();
-                        smtp.Host = "smtp.example";
+                        smtp.Host = System.Configuration.ConfigurationManager.AppSettings["SmtpHost"];
                         smtp.Credentials = new NetworkCredential(@"sync@mail.example", "SMTP_PASSWORD_PLACEHOLDER");
                         // One email per recorded failure, body is the statement followed by its
                         // error message.
