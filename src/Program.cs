@@ -67,7 +67,7 @@ namespace syncamlcs {
 
                         SmtpClient smtp = new SmtpClient();
                         smtp.Host = System.Configuration.ConfigurationManager.AppSettings["SmtpHost"];
-                        smtp.Credentials = new NetworkCredential(@"sync@mail.example", "SMTP_PASSWORD_PLACEHOLDER");
+                        smtp.Credentials = new NetworkCredential(@"sync@mail.example", System.Configuration.ConfigurationManager.AppSettings["SmtpPassword"]);
                         // One email per recorded failure, body is the statement followed by its
                         // error message.
                         foreach (KeyValuePair<String, String> error in errors) {
@@ -83,8 +83,12 @@ namespace syncamlcs {
 
                     } catch (Exception ex) {
                         Console.WriteLine(ex.Message);
-                        // Blocks until console input, halting the remaining files.
-                        Console.Read();
+                        // Marks the run as failed; waits for a key only at a visible console, so an
+                        // unattended run goes on with the remaining files.
+                        Environment.ExitCode = 1;
+                        if (Environment.UserInteractive && !Console.IsInputRedirected) {
+                            Console.Read();
+                        }
                     }
 
                 }

@@ -34,9 +34,10 @@ namespace syncamlcs.Tests {
 
         [Fact]
         public void FileWhoseStatementsAllRunGoesToExecuted() {
+            File.WriteAllText(Path.Combine(dir, "sqlexecuted", tag + ".sql"), "");
             Run($"INSERT INTO jobs VALUES ('{tag}')\n--###--\nINSERT INTO jobs VALUES ('{tag}')\n--###--");
 
-            Assert.True(File.Exists(Path.Combine(dir, "sqlexecuted", tag + ".sql")));
+            Assert.NotEmpty(File.ReadAllText(Path.Combine(dir, "sqlexecuted", tag + ".sql")));
             NpgsqlCommand count = new NpgsqlCommand("SELECT count(*) FROM jobs WHERE tag = @tag", db);
             count.Parameters.AddWithValue("tag", tag);
             Assert.Equal(2L, count.ExecuteScalar());
