@@ -23,8 +23,8 @@ namespace syncamlcs {
 
             DirectoryInfo commandsDir = new DirectoryInfo(workdir);
 
-            foreach (FileInfo soourceFile in commandsDir.GetFiles()) {
-                StreamReader sr = new StreamReader(soourceFile.FullName, System.Text.Encoding.UTF8);
+            foreach (FileInfo sourceFile in commandsDir.GetFiles()) {
+                StreamReader sr = new StreamReader(sourceFile.FullName, System.Text.Encoding.UTF8);
                 String sourceContent = sr.ReadToEnd();
                 sr.Close();
 
@@ -58,9 +58,9 @@ namespace syncamlcs {
 
                 if (errors.Count == 0) {
                     // MoveTo replaces a file of the same name already in the target folder.
-                    soourceFile.MoveTo(Path.Combine(workdir, "sqlexecuted", soourceFile.Name), overwrite: true);
+                    sourceFile.MoveTo(Path.Combine(workdir, "sqlexecuted", sourceFile.Name), overwrite: true);
                 } else {
-                    soourceFile.MoveTo(Path.Combine(workdir, "sqlerrors", soourceFile.Name), overwrite: true);
+                    sourceFile.MoveTo(Path.Combine(workdir, "sqlerrors", sourceFile.Name), overwrite: true);
 
                     //E-mails administrateur
                     try {
@@ -76,7 +76,7 @@ namespace syncamlcs {
                                 to: new MailAddress("admin@mail.example"), 
                                 from: "sync@mail.example",
                                 bodyEncodingWeb: System.Text.Encoding.UTF8,
-                                subject: "SQL error : " + soourceFile.Name,
+                                subject: "SQL error : " + sourceFile.Name,
                                 bodyPath: null,
                                 bodyContent: error.Value + System.Environment.NewLine + error.Key);
                         }
