@@ -71,7 +71,7 @@ namespace syncamlcs {
                         // One email per recorded failure, body is the statement followed by its
                         // error message.
                         foreach (KeyValuePair<String, String> error in errors) {
-                            Mail mA = new Mail(
+                            Mail mail = new Mail(
                                 smtp, 
                                 to: new MailAddress("admin@mail.example"), 
                                 from: "sync@mail.example",
